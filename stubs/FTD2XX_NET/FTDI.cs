@@ -43,10 +43,7 @@ namespace FTD2XX_NET
         static string[][] ListBus()
         {
             string bus = Environment.GetEnvironmentVariable("FTD2XX_DEVICES") ?? "";
-            var entries = new List<string[]>();
-            foreach (string entry in bus.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
-                entries.Add(entry.Split(','));
-            return entries.ToArray();
+            return Array.ConvertAll(bus.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries), entry => entry.Split(','));
         }
 
         static Device DeviceOf(string serialNumber)
@@ -84,15 +81,12 @@ namespace FTD2XX_NET
         {
             if (!Array.Exists(ListBus(), entry => entry[1] == serialnumber))
                 return FT_STATUS.FT_DEVICE_NOT_FOUND;
-            Device device = DeviceOf(serialnumber);
-            if (device.IsOpen)
+            if (DeviceOf(serialnumber).IsOpen)
                 return FT_STATUS.FT_DEVICE_NOT_OPENED;
 
-            device.IsOpen = true;
-            device.Line = "";
-            device.Reply = "";
-            device.Arrived = 0;
-            openDevice = device;
+            // Opening starts the device afresh, with nothing waiting to be read.
+            openDevice = new Device { IsOpen = true };
+            Devices[serialnumber] = openDevice;
             return FT_STATUS.FT_OK;
         }
 
