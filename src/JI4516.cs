@@ -37,15 +37,14 @@ namespace JI4516A_NET
 
             for (uint i = 0; i < FTDIDeviceCount; i++)
             {
-                string strA = FTDIDeviceList[i].Description.ToString();
+                string strA = FTDIDeviceList[i].Description;
                 if (strA.Contains("JI-4516"))
                 {
                     // Only entries whose handle is IntPtr.Zero are opened here, so entries that
                     // already show a handle are skipped. The first such match wins.
                     if (FTDIDeviceList[i].ftHandle == IntPtr.Zero)
                     {
-                        string sn = FTDIDeviceList[i].SerialNumber;
-                        ftStatus = FTDIDevice.OpenBySerialNumber(sn);
+                        ftStatus = FTDIDevice.OpenBySerialNumber(FTDIDeviceList[i].SerialNumber);
                         if (ftStatus != FTD2XX_NET.FTDI.FT_STATUS.FT_OK)
                             return -1;
 
@@ -92,7 +91,7 @@ namespace JI4516A_NET
             int cnt = 0;
             for (uint i = 0; i < FTDIDeviceCount; i++)
             {
-                string strA = FTDIDeviceList[i].Description.ToString();
+                string strA = FTDIDeviceList[i].Description;
                 if (strA.Contains("JI-4516"))
                 {
                     cnt = cnt + 1;
@@ -124,7 +123,7 @@ namespace JI4516A_NET
             int posBitAaa = 1;
             for (int i = 0; i < FTDIDeviceCount; i++)
             {
-                string strA = FTDIDeviceList[i].Description.ToString();
+                string strA = FTDIDeviceList[i].Description;
                 if (strA.Contains("JI-4516"))
                 {
                     posBit = posBit | posBitAaa;
@@ -152,7 +151,7 @@ namespace JI4516A_NET
             if (ftStatus != FTD2XX_NET.FTDI.FT_STATUS.FT_OK)
                 return -1;
 
-            string strA = FTDIDeviceList[deviceNumber].Description.ToString();
+            string strA = FTDIDeviceList[deviceNumber].Description;
             if (!strA.Contains("JI-4516"))
             {
                 return -1;
@@ -161,7 +160,7 @@ namespace JI4516A_NET
             // result is -1 and serialNumber stays "".
             if (FTDIDeviceList[deviceNumber].ftHandle == IntPtr.Zero)
             {
-                serialNumber = FTDIDeviceList[deviceNumber].SerialNumber.ToString();
+                serialNumber = FTDIDeviceList[deviceNumber].SerialNumber;
                 return 0;
             }
             return -1;
