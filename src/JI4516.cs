@@ -37,8 +37,8 @@ namespace JI4516A_NET
 
             for (uint i = 0; i < FTDIDeviceCount; i++)
             {
-                string strA = FTDIDeviceList[i].Description;
-                if (strA.Contains("JI-4516"))
+                string description = FTDIDeviceList[i].Description;
+                if (description.Contains("JI-4516"))
                 {
                     // Only entries whose handle is IntPtr.Zero are opened here, so entries that
                     // already show a handle are skipped. The first such match wins.
@@ -91,8 +91,8 @@ namespace JI4516A_NET
             int cnt = 0;
             for (uint i = 0; i < FTDIDeviceCount; i++)
             {
-                string strA = FTDIDeviceList[i].Description;
-                if (strA.Contains("JI-4516"))
+                string description = FTDIDeviceList[i].Description;
+                if (description.Contains("JI-4516"))
                 {
                     cnt = cnt + 1;
                 }
@@ -120,15 +120,15 @@ namespace JI4516A_NET
             // indexes 0 and 2 give 0b101 = 5. Past 31 entries the shift leaves int range, so
             // higher indexes are not reported.
             int posBit = 0;
-            int posBitAaa = 1;
+            int indexBit = 1;
             for (int i = 0; i < FTDIDeviceCount; i++)
             {
-                string strA = FTDIDeviceList[i].Description;
-                if (strA.Contains("JI-4516"))
+                string description = FTDIDeviceList[i].Description;
+                if (description.Contains("JI-4516"))
                 {
-                    posBit = posBit | posBitAaa;
+                    posBit = posBit | indexBit;
                 }
-                posBitAaa = posBitAaa << 1;
+                indexBit = indexBit << 1;
             }
 
             USBLocation = posBit;
@@ -151,8 +151,8 @@ namespace JI4516A_NET
             if (ftStatus != FTD2XX_NET.FTDI.FT_STATUS.FT_OK)
                 return -1;
 
-            string strA = FTDIDeviceList[deviceNumber].Description;
-            if (!strA.Contains("JI-4516"))
+            string description = FTDIDeviceList[deviceNumber].Description;
+            if (!description.Contains("JI-4516"))
             {
                 return -1;
             }
